@@ -1,0 +1,37 @@
+using System;
+
+namespace ODB.Servei
+{
+    public class ServeiODB
+    {
+        public static string NOM_SERVEI_ODB = "ServeiODB";
+        public static string NOM2_SERVEI_ODB = "Servei Comunicació PLC -> BDD";
+        public static string DESC_SERVEI_ODB = "Servei de comunicació PLC -> BDD";
+        
+        //--------------------------------------------------
+        //Inits
+        //--------------------------------------------------
+        public static void Start()
+        {
+            try
+            {
+                //Arrenquem el servei ODB
+                ODB.Inicialitzar();
+            }
+            catch (Exception e)
+            {
+                Start();
+            }
+        }
+
+        public static void Stop()
+        {
+            //Parem el servei ODB
+            ODB.Finalitzar();
+        }
+
+        public ServeiODB()
+        {
+        }
+    }
+}
