@@ -17,7 +17,7 @@ namespace ODB
     using System.Threading.Tasks;
     using System.Timers;
     using System.Xml.Serialization;
-    using TavilTools;
+    using DrabetecTools;
     using Timer = System.Timers.Timer;
 
 

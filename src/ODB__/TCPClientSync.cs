@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
-using TavilTools;
+using DrabetecTools;
 
 namespace ODB.TCP
 {

@@ -20,6 +20,7 @@ namespace ODB
         /// </summary>
         public static void Write(string message, LMType lmtype, LMLevel lmlevel = LMLevel.INFO)
         {
+            if (logger == null) { System.Console.WriteLine(message); return; }
             switch (lmlevel)
             {
                 case LMLevel.WARN:
@@ -39,6 +40,7 @@ namespace ODB
         /// </summary>
         public static void Write(string message, string exceptionMessage, LMType lmtype, LMLevel lmlevel = LMLevel.ERROR)
         {
+            if (logger == null) { System.Console.WriteLine(message + " " + exceptionMessage); return; }
             switch (lmlevel)
             {
                 case LMLevel.WARN:

@@ -4,10 +4,9 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using TavilTools;
+using DrabetecTools;
 using System.Xml.Serialization;
 using System.Xml;
-using ODB.Config;
 
 namespace ODB
 {

@@ -1,6 +1,5 @@
 using System;
-using ODB.Model;
-using TavilTools;
+using DrabetecTools;
 
 namespace ODB.VideoCamera
 {

@@ -1,6 +1,6 @@
-using Microsoft.WindowsAzure.Storage;
-using Microsoft.WindowsAzure.Storage.Blob;
-using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.Azure.Storage;
+using Microsoft.Azure.Storage.Blob;
+using Microsoft.Azure.Storage.Auth;
 using System;
 using System.IO;
 using System.Linq;
@@ -15,7 +15,7 @@ namespace ODB
         /// <returns> Retorna la configuració del sincronitzador. </returns>
         public ConfiguracioSincronitzador ConfigSinc
         {
-            get { return Config.SincronitzadorAzure; }
+            get { return ODB.Config.SincronitzadorAzure; }
         }
         #endregion
         #region Constructor

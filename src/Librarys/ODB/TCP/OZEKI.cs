@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using System.Net.Http;
-using TavilTools;
+using DrabetecTools;
 
 namespace ODB.VideoCamera
 {

@@ -1,5 +1,3 @@
-using ODB.ConfiguracioXML;
-using ODB.Models;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -235,7 +233,7 @@ namespace ODB.TCP
 
             try
             {
-                using (var _SQLConexio = new SqlConnection(OPCUA.ODB.Config.ConfiguracioBDD.ConnectionString))
+                using (var _SQLConexio = new SqlConnection(ODB.Config.ConfiguracioBDD.ConnectionString))
                 {
                     using (var command = new SqlCommand(sqlString, _SQLConexio))
                     {
@@ -304,7 +302,7 @@ namespace ODB.TCP
         {
             try
             {
-                OPCUA.ODB.exporterManager.Export(table, LocalRowID, column, vt.Camera, DateTime.Now, vt.Value);
+                ODB.exporterManager.Export(table, LocalRowID, column, vt.Camera, DateTime.Now, vt.Value);
             }
             catch (Exception ex)
             {
