@@ -52,6 +52,8 @@ namespace ODB
         /// <returns> Retorna el compte d'azure al que s'ha de pujar el video. </returns>
         private CloudStorageAccount ObtenirCompteAzure()
         {
+            if (!string.IsNullOrEmpty(ConfigSinc.BlobEndpoint))
+                return new CloudStorageAccount(new StorageCredentials(ConfigSinc.AccountName, ConfigSinc.AccountKey), new Uri(ConfigSinc.BlobEndpoint), null, null, null);
             return new CloudStorageAccount(new StorageCredentials(ConfigSinc.AccountName, ConfigSinc.AccountKey), useHttps: true);
         }
 

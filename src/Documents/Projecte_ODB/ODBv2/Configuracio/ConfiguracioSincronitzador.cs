@@ -24,6 +24,10 @@ namespace ODB
         [XmlAttribute]
         public string EnllacAzure;
 
+        /// <summary> Punt d'accés dels blobs (per exemple Azurite en aquesta màquina); buit: els punts públics d'Azure. </summary>
+        [XmlAttribute]
+        public string BlobEndpoint;
+
         public ConfiguracioSincronitzador()
         {
 
