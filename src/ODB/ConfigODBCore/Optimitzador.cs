@@ -468,15 +468,16 @@ namespace ODB
                     && v.NomDefinitiva != NOM_FINAL && v.NomDefinitiva != NOM_DURACIO)
                 {
                     VariableOptimitzar copia = new VariableOptimitzar(v);
+                    string columna = definitiu ? copia.NomDefinitiva : copia.NomOriginal;
                     if (v.NomOriginal != "")
                     {
-                        if (reader[copia.NomOriginal].GetType() == typeof(DateTime))
+                        if (reader[columna].GetType() == typeof(DateTime))
                         {
-                            copia.Valor = ((DateTime)reader[copia.NomOriginal]).ToString(ODB.FORMAT_DATA);
+                            copia.Valor = ((DateTime)reader[columna]).ToString(ODB.FORMAT_DATA);
                         }
                         else
                         {
-                            copia.Valor = Convert.ToString(reader[copia.NomOriginal], CultureInfo.InvariantCulture);
+                            copia.Valor = Convert.ToString(reader[columna], CultureInfo.InvariantCulture);
                         }
                     }
                     fila.Variables.Add(copia.NomDefinitiva, copia);
