@@ -3,6 +3,10 @@
 # Carpeta de treball: run/ (ODB.xml, L10n.csv, logs/, odb.db, videos/). Ctrl+C atura ODB i els substituts.
 set -e
 cd "$(dirname "$0")"
+if ! command -v ffmpeg > /dev/null; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq ffmpeg sqlite3 > /dev/null
+fi
 [ -d stubs/node_modules ] || npm --prefix stubs ci --no-audit --no-fund
 dotnet build src/ODB.csproj -v q -nologo
 dotnet build stubs/SqlServer/SqlServer.csproj -v q -nologo
