@@ -8,7 +8,7 @@
 //   heartbeat stop|start           atura o reprèn el heartbeat OPC UA del PLC
 //   tcp <Bool|Usint|Uint|Int|Real|Udint> <index> <valor>   valor d'una variable TCP
 //   protocol <valor>               canvia el byte Protocol
-//   rebuts                         nombre d'estructures rebudes d'ODB i el seu últim heartbeat
+//   rebuts                         estructures rebudes d'ODB i quantes duien el heartbeat canviat
 "use strict";
 const fs = require("fs");
 const net = require("net");
@@ -75,7 +75,7 @@ const N = 20;
 const CAMPS = { Heart_beat: [0, 1, 1], Protocol: [1, 1, 1], Bool: [2, 1, N], Usint: [22, 1, N], Uint: [42, 2, N], Int: [82, 2, N], Real: [124, 4, N], Udint: [204, 4, N] };
 const MIDA = 284;
 const dades = Buffer.alloc(MIDA);
-let rebuts = 0, heartbeatOdb = 0;
+let rebuts = 0, canvisHeartbeat = 0, heartbeatOdb = 0;
 
 function escriureTcp(tipus, index, valor) {
     const c = CAMPS[tipus];
@@ -101,6 +101,7 @@ function iniciarTcp() {
         sock.on("data", (d) => {
             rebut = Buffer.concat([rebut, d]);
             while (rebut.length >= MIDA) {
+                if (rebut[0] !== heartbeatOdb) canvisHeartbeat++;
                 heartbeatOdb = rebut[0];
                 rebuts++;
                 rebut = rebut.subarray(MIDA);
@@ -131,7 +132,7 @@ function ordre(linia) {
         case "heartbeat": heartbeatActiu = p[1] !== "stop"; return "ok";
         case "tcp": escriureTcp(p[1], parseInt(p[2]), parseFloat(p[3])); return "ok";
         case "protocol": escriureTcp("Protocol", 0, parseInt(p[1])); return "ok";
-        case "rebuts": return rebuts + " " + heartbeatOdb;
+        case "rebuts": return rebuts + " " + canvisHeartbeat;
         case "": return "";
         default: throw new Error("ordre desconeguda: " + p[0]);
     }
