@@ -815,6 +815,7 @@ namespace ODB
             ExportFinishedEvent exportFinishedEvent = (ExportFinishedEvent)e;
 
             if (exportFinishedEvent.ExportStatus == ExportStatus.DONE)
+            lock (_lockDBAccess)
             {
                 Log.Write(L10n.T("Arxiu de vídeo exportat de la càmera {0} {1} com a resposta a l'alarma {2} a la línia {3}, columna: {4}. Arxiu: {5}",
                         exportFinishedEvent.ExportTaskParameters.CameraID, exportFinishedEvent.ExporterType.ToString(), exportFinishedEvent.ExportTaskParameters.AlarmID,

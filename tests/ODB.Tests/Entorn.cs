@@ -96,6 +96,7 @@ namespace ODB.Tests
         public void Netejar()
         {
             Executar("DELETE FROM Paletitzador; DELETE FROM PaletitzadorEstats; DELETE FROM Alarmes; DELETE FROM AlarmesBackup");
+            Plc("protocol 0");
         }
 
         public static void Esperar(Func<bool> condicio, int segons, string que)
