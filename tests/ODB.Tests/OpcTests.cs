@@ -65,9 +65,9 @@ namespace ODB.Tests
         {
             using var odb = new ProcesODB(entorn, entorn.Xml(opc: true));
             odb.Esperar(SUBSCRITES, 30);
-            string hb = entorn.Plc("get HeartbeatPC");
-            Thread.Sleep(1500);
-            Assert.NotEqual(hb, entorn.Plc("get HeartbeatPC"));
+            var valors = new HashSet<string>();
+            for (int i = 0; i < 10; i++, Thread.Sleep(250)) valors.Add(entorn.Plc("get HeartbeatPC"));
+            Assert.Equal(2, valors.Count);
 
             entorn.Plc("heartbeat stop");
             try
