@@ -95,3 +95,5 @@ rl.on("line", async (linia) => {
     }
 });
 rl.on("close", () => process.exit(0));
+// El pont acaba amb ODB (quan es tanca l'entrada): un Ctrl+C al terminal és per a ODB, que encara tanca les connexions.
+process.on("SIGINT", () => { });
