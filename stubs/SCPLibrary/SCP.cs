@@ -68,7 +68,7 @@ namespace SCPLibrary
         public void CloseConnection(string id)
         {
             connectades[id] = false;
-            BindingFactory_Desconnectar(id);
+            MarcarBindingsDesconnectats(id);
             Peticio(new JObject { ["op"] = "close", ["id"] = id });
         }
 
@@ -85,7 +85,7 @@ namespace SCPLibrary
             return connectades.TryGetValue(id, out bool c) && c;
         }
 
-        private static void BindingFactory_Desconnectar(string id)
+        private static void MarcarBindingsDesconnectats(string id)
         {
             foreach (Binding.VariableBinding b in Binding.BindingFactory.Bindings.Where(b => b.ConnectorId == id))
             {
