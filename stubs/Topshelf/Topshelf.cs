@@ -27,10 +27,6 @@ namespace Topshelf
         internal IServei Servei;
         public string DisplayName { get; private set; }
         public string Description { get; private set; }
-        public bool RunAsLocalSystemActivat { get; private set; }
-        public bool ShutdownActivat { get; private set; }
-        public bool PauseAndContinueActivat { get; private set; }
-        public ServiceRecoveryConfigurator Recovery { get; } = new ServiceRecoveryConfigurator();
 
         public void Service<T>(Action<ServiceConfigurator<T>> configurar) where T : class
         {
@@ -39,24 +35,21 @@ namespace Topshelf
             Servei = servei;
         }
 
-        public void RunAsLocalSystem() { RunAsLocalSystemActivat = true; }
+        // A la consola el servei s'executa amb l'usuari que l'arrenca, sense recuperació, apagada ni pausa del sistema.
+        public void RunAsLocalSystem() { }
         public void SetServiceName(string nom) { ServiceName = nom; }
         public void SetDisplayName(string nom) { DisplayName = nom; }
         public void SetDescription(string descripcio) { Description = descripcio; }
-        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configurar) { configurar(Recovery); }
-        public void EnableShutdown() { ShutdownActivat = true; }
-        public void EnablePauseAndContinue() { PauseAndContinueActivat = true; }
+        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configurar) { configurar(new ServiceRecoveryConfigurator()); }
+        public void EnableShutdown() { }
+        public void EnablePauseAndContinue() { }
     }
 
     public class ServiceRecoveryConfigurator
     {
-        public bool NomesEnFallada { get; private set; }
-        public int[] MinutsReinici { get; private set; } = new int[0];
-        public int DiesPeriodeReinici { get; private set; }
-
-        public void OnCrashOnly() { NomesEnFallada = true; }
-        public void RestartService(int minuts) { MinutsReinici = [.. MinutsReinici, minuts]; }
-        public void SetResetPeriod(int dies) { DiesPeriodeReinici = dies; }
+        public void OnCrashOnly() { }
+        public void RestartService(int minuts) { }
+        public void SetResetPeriod(int dies) { }
     }
 
     internal interface IServei
