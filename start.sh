@@ -17,7 +17,7 @@ export PATH="$PWD/stubs:$PATH"   # ffmpeg.exe
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 14330 --db run/odb.db --schema src/ODB.sql > run/logs/sqlserver.log 2>&1 &
 node stubs/plc/plc.js --config run/ODB.xml --cmd-port 4850 > run/logs/plc.log 2>&1 &
-node stubs/axxon/axxon.js --port 8088 --root run/videos/axxon > run/logs/axxon.log 2>&1 &
+node stubs/axxon/axxon.js --port 8088 --root run/videos/axxon --user odb --password odb > run/logs/axxon.log 2>&1 &
 stubs/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location run/azurite --silent \
     --skipApiVersionCheck --disableTelemetry > run/logs/azurite.log 2>&1 &
 sleep 3

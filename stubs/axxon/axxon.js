@@ -2,7 +2,8 @@
 //   POST /export/archive/{ApiID}/{inici}/{final}  (yyyyMMddTHHmmss, UTC) -> 202, Location: /export/{id}
 //   GET  /export/{id}/status  -> {state, progress, error, files}  (state: 0 esperant, 1 exportant, 2 fet, 3 error)
 // El clip (vídeo en negre tan llarg com el que es demana, fet amb ffmpeg) queda a {arrel}/export/{id}/{nom}.
-// Ús: node axxon.js --port 8088 --root videos/axxon
+// Amb --user i --password, les peticions sense aquestes credencials (autenticació bàsica) reben 401.
+// Ús: node axxon.js --port 8088 --root videos/axxon [--user odb --password odb]
 "use strict";
 const http = require("http");
 const fs = require("fs");
@@ -12,6 +13,7 @@ const { execFile } = require("child_process");
 function arg(nom, defecte) { const i = process.argv.indexOf(nom); return i >= 0 ? process.argv[i + 1] : defecte; }
 const port = parseInt(arg("--port", "8088"));
 const arrel = arg("--root", "videos/axxon");
+const credencials = arg("--user") === undefined ? null : "Basic " + Buffer.from(arg("--user") + ":" + arg("--password", "")).toString("base64");
 const exportacions = new Map();
 let numExportacio = 0;
 
@@ -23,7 +25,11 @@ function data(t) {
 http.createServer((req, res) => {
     const url = new URL(req.url, "http://localhost");
     let m;
-    if (req.method === "POST" && (m = /^\/export\/archive\/([^/]+)\/([^/]+)\/([^/]+)$/.exec(url.pathname))) {
+    if (credencials && req.headers.authorization !== credencials) {
+        req.resume();
+        res.writeHead(401, { "WWW-Authenticate": "Basic" });
+        res.end();
+    } else if (req.method === "POST" && (m = /^\/export\/archive\/([^/]+)\/([^/]+)\/([^/]+)$/.exec(url.pathname))) {
         req.resume();
         const durada = (data(m[3]) - data(m[2])) / 1000;
         if (!(durada > 0)) { res.writeHead(400); res.end("interval incorrecte"); return; }

@@ -26,7 +26,7 @@ namespace ODB.Tests
         {
             File.WriteAllText(Path.Combine(Carpeta, "ODB.xml"), Xml(true, true));
             Iniciar("dotnet", $"\"{AppContext.BaseDirectory}SqlServer.dll\" --port {PortSql} --db \"{Carpeta}/odb.db\" --schema \"{Arrel}/src/ODB.sql\"", PortSql);
-            Iniciar("node", $"\"{Arrel}/stubs/axxon/axxon.js\" --port {PortAxxon} --root \"{Carpeta}/axxon\"", PortAxxon);
+            Iniciar("node", $"\"{Arrel}/stubs/axxon/axxon.js\" --port {PortAxxon} --root \"{Carpeta}/axxon\" --user odb --password odb", PortAxxon);
             Iniciar($"{Arrel}/stubs/node_modules/.bin/azurite-blob", $"--blobHost 127.0.0.1 --blobPort {PortBlob} --location \"{Carpeta}/azurite\" --silent --skipApiVersionCheck --disableTelemetry", PortBlob);
             IniciarPlc();
         }

@@ -32,7 +32,7 @@ namespace ODB
         {
             try
             {
-                if (Directory.GetFiles(ConfigSinc.PathCarpetaLocal).Count() > 0)
+                if (Directory.GetFiles(ConfigSinc.PathCarpetaLocal, "*.*", SearchOption.AllDirectories).Count() > 0)
                 {
 
                     SincronitzarCarpeta();
@@ -71,14 +71,14 @@ namespace ODB
                 container.SetPermissions(
                     new BlobContainerPermissions
                     {
-                        PublicAccess = BlobContainerPublicAccessType.Blob
+                        PublicAccess = BlobContainerPublicAccessType.Off
                     });
 
                 // Per cada arxiu dins de la carpeta
                 foreach (var file in Directory.GetFiles(ConfigSinc.PathCarpetaLocal, "*.*", SearchOption.AllDirectories))
                 {
 
-                    var blob = container.GetBlockBlobReference(Path.GetFileName(file));
+                    var blob = container.GetBlockBlobReference(Path.GetRelativePath(ConfigSinc.PathCarpetaLocal, file).Replace('\\', '/'));
                     blob.Properties.ContentType = "video/mp4";
                     blob.UploadFromFile(file);
                     Console.WriteLine("Uploaded " + Path.GetFileName(file));

@@ -35,6 +35,7 @@ namespace ODB.VideoCamera
         public string BaseURI { get; set; }
 
         private readonly string baseURISenseCredencials;
+        private readonly string credencials;
 
         public string ExportURI
         {
@@ -90,6 +91,7 @@ namespace ODB.VideoCamera
 
             BaseURI = "http://" + configuracioApiAxxon.User + ":" + configuracioApiAxxon.Password + "@" + configuracioApiAxxon.DireccioIP + ":" + configuracioApiAxxon.Port.ToString();
             baseURISenseCredencials = "http://" + configuracioApiAxxon.DireccioIP + ":" + configuracioApiAxxon.Port.ToString();
+            credencials = configuracioApiAxxon.User + ":" + configuracioApiAxxon.Password;
         }
 
 
@@ -108,7 +110,7 @@ namespace ODB.VideoCamera
             //Request
             using (var client = new HttpClient())
             {
-                byte[] byteArray = Encoding.ASCII.GetBytes("user:password");
+                byte[] byteArray = Encoding.ASCII.GetBytes(credencials);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",Convert.ToBase64String(byteArray));
                var data = new StringContent(@"{""format"":""avi"", ""vc"":3}", Encoding.UTF8, "application/json");
 
@@ -121,6 +123,11 @@ namespace ODB.VideoCamera
                         Log.Write("Axxon accepted request with URI " + SenseCredencials(ExportURI) + ". File location: " + response.Headers.Location, LMType.VIDEO, LMLevel.INFO);
                         Exporting = true;
                         ExportId = response.Headers.Location.ToString();
+                    }
+                    else
+                    {
+                        OnExportFinished(TaskParameters, ExportStatus.ERROR, "", "Axxon no ha acceptat la petició: " + response.StatusCode);
+                        return "";
                     }
 
                 }
@@ -156,6 +163,7 @@ namespace ODB.VideoCamera
                             //Subir-ho al Blob Storage
                             if (result > 0)
                              {
+                                 Status = ExportStatus.ERROR;
                                  Log.Write(L10n.T("Error exportant a MP4"), LMType.VIDEO, LMLevel.ERROR);
                              }
                              else if (result == 0)
@@ -260,9 +268,11 @@ namespace ODB.VideoCamera
                 if (!busy)
                 {
                     busy = true;
+                    try
+                    {
                     using (HttpClient client = new HttpClient())
                     {
-                        byte[] byteArray = Encoding.ASCII.GetBytes("user:password");
+                        byte[] byteArray = Encoding.ASCII.GetBytes(credencials);
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
 
                         var response = client.GetAsync(StatusURI).Result;
@@ -290,6 +300,14 @@ namespace ODB.VideoCamera
                             aTimer.Stop();
                             allDone.Set();
                         }
+                    }
+                    }
+                    catch (Exception e)
+                    {
+                        Status = ExportStatus.ERROR;
+                        ErrorMessage = e.Message;
+                        aTimer.Stop();
+                        allDone.Set();
                     }
                 }
             };
@@ -324,6 +342,7 @@ namespace ODB.VideoCamera
             catch (Exception e)
             {
                 Log.Write(DrabetecTools.L10n.T("Error copiant fitxer {0} a {1}: {2}", new object[3] {sourceFullPath, destinationFullPath, e.Message.ToString()}), LMType.VIDEO, LMLevel.ERROR);
+                throw;
             }
 
         }
