@@ -43,8 +43,8 @@ namespace ODB
 
         private static readonly Dictionary<string, TaulaBDD> TaulesBDD = new Dictionary<string, TaulaBDD>();
         private static readonly Dictionary<string, BindingOPC> BindingsODB = new Dictionary<string, BindingOPC>();
-        private static Dictionary<string, BindingOPC> BindingsODB_PerSubscriure = new Dictionary<string, BindingOPC>();
-        private static readonly Dictionary<string, IVariableBinding> Bindings = new Dictionary<string, IVariableBinding>();
+        private static ConcurrentDictionary<string, BindingOPC> BindingsODB_PerSubscriure = new ConcurrentDictionary<string, BindingOPC>();
+        private static readonly ConcurrentDictionary<string, IVariableBinding> Bindings = new ConcurrentDictionary<string, IVariableBinding>();
 
         private static readonly object _lockerEscriureBDD = new object();
         private static readonly object _lockerManteniment = new object();
@@ -68,7 +68,7 @@ namespace ODB
 
         public static readonly string FORMAT_DATA = "yyyy-MM-ddTHH:mm:ss";
 
-        private static readonly Dictionary<String, Boolean> heartbeatConnectat = new Dictionary<String, Boolean>();
+        private static readonly ConcurrentDictionary<String, Boolean> heartbeatConnectat = new ConcurrentDictionary<String, Boolean>();
 
         private static Boolean odbIniciat = false;
 
@@ -133,7 +133,7 @@ namespace ODB
                     }
                 }
 
-                BindingsODB_PerSubscriure = new Dictionary<string, BindingOPC>(BindingsODB);
+                BindingsODB_PerSubscriure = new ConcurrentDictionary<string, BindingOPC>(BindingsODB);
             }
             catch (Exception e)
             {
@@ -192,7 +192,10 @@ namespace ODB
                 scp.ServerStatusChanged += Scp_ServerStatusChanged;
 
                 BindingFactory.SCP = scp;
+                BindingFactory.BindingConnectionEvent -= BindingFactory_BindingConnectionEvent;
                 BindingFactory.BindingConnectionEvent += BindingFactory_BindingConnectionEvent;
+                BindingsODB_PerSubscriure = new ConcurrentDictionary<string, BindingOPC>(BindingsODB);
+                nIntentsConnexioOPC = 0;
 
                 connexionsHabilitades = Config.ConnexionsOPC.Where(c => c.Habilitada).ToList();
                 lock (lockConnexionsPendents)
@@ -286,7 +289,7 @@ namespace ODB
             {
                 try
                 {
-                    Parallel.ForEach(semaforsOPCUA.Values, semafor => { semafor.WaitOne(10000); });
+                    Parallel.ForEach(semaforsOPCUA.Values, semafor => { if (semafor.WaitOne(10000)) { semafor.ReleaseMutex(); } });
 
                     Log.Write(L10n.T("Aturant ODB."), LMType.GENERAL, LMLevel.EVENT);
 
@@ -525,11 +528,11 @@ namespace ODB
                                 nouBinding.BindingChangedNotification += BindingChanged;
                             }
 
-                            Bindings.Add(variable.IDVariable, nouBinding);
+                            Bindings.TryAdd(variable.IDVariable, nouBinding);
                             if (nouBinding.Connected) { nConnectades++; }
                         }
 
-                        BindingsODB_PerSubscriure.Remove(bodbAux.Key);
+                        BindingsODB_PerSubscriure.TryRemove(bodbAux.Key, out _);
                     }
                     catch (Exception e)
                     {

@@ -25,11 +25,13 @@ namespace ODB.Tests
             Assert.Contains("ODB Aturat.", log);
         }
 
-        [Fact]
-        public void SenseODBxmlRegistraLErrorINoArrenca()
+        [Theory]
+        [InlineData(null, "Error al carregar la configuració del fitxer ODB.xml")]
+        [InlineData("ODB.xml", "Error iniciant ODB:")]
+        public void UnODBxmlQueFallaRegistraLErrorINoArrenca(string directoriLog, string error)
         {
-            using var odb = new ProcesODB(entorn, null);
-            odb.Esperar("Error al carregar la configuració del fitxer ODB.xml", 30);
+            using var odb = new ProcesODB(entorn, directoriLog == null ? null : entorn.Xml().Replace("Directori=\"logs\"", $"Directori=\"{directoriLog}\""));
+            odb.Esperar(error, 30);
             Thread.Sleep(2000);
             Assert.False(odb.HasExited);
             Assert.DoesNotContain("ODB Iniciat.", odb.Sortida);

@@ -69,6 +69,22 @@ namespace ODB.Tests
         }
 
         [Fact]
+        public void LOptimitzadorTallaUnEstatDeMesDe24HoresIAcceptaUnaColumnaSenseOrigenAlFinal()
+        {
+            Temporals("1, 0, 10, 100, NULL, '2026-12-09T08:00:00.000'", "1, 0, 10, 101, NULL, '2026-12-10T09:00:00.000'",
+                "1, 0, 10, 102, NULL, '2026-12-10T09:01:00.000'");
+            string cadencia = "<VariableOptimitzar NomOriginal=\"Cadencia\" NomDefinitiva=\"Cadencia\" Tipus=\"Numeric\" />";
+            string xml = entorn.Xml().Replace("FreqExecucioMinuts=\"0\"", "FreqExecucioMinuts=\"5\"").Replace("DuracioMaximaEstatXml=\"10\"", "DuracioMaximaEstatXml=\"2000\"")
+                .Replace(cadencia, "").Replace("</VariablesOptimitzar>", cadencia.Replace("NomOriginal=\"Cadencia\"", "NomOriginal=\"\"") + "</VariablesOptimitzar>");
+            using (var odb = new ProcesODB(entorn, xml))
+            {
+                odb.Esperar(FI_OPTIMITZACIO, 30);
+            }
+            Assert.Equal(new[] { "08:00-08:00 00:00:00 E1 A0", "09:00-09:01 00:01:00 E1 A0" }, Definitius());
+            Assert.Equal(DBNull.Value, entorn.Consulta("SELECT Cadencia FROM PaletitzadorEstats").First()[0]);
+        }
+
+        [Fact]
         public void ElMantenimentPassaLesFilesAntiguesALaTaulaDeBackup()
         {
             string antic = DateTime.Now.AddDays(-40).ToString("yyyy-MM-ddTHH:mm:ss.fff");

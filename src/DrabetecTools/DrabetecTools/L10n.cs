@@ -63,6 +63,12 @@ namespace DrabetecTools
                 }
                 else if (AfegirNoTrobats)
                 {
+                    if (idiomes.Count == 0)
+                    {
+                        // Fitxer nou: la capçalera anomena l'idioma de la primera columna, el català del codi.
+                        idiomes.Add("ca");
+                        File.AppendAllText(FITXER, "ca" + Environment.NewLine, Encoding.UTF8);
+                    }
                     traduccions[text] = new[] { text };
                     File.AppendAllText(FITXER, Escapar(text) + new string(SEPARADOR, Math.Max(idiomes.Count - 1, 0)) + Environment.NewLine, Encoding.UTF8);
                 }

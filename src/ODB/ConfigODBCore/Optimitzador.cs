@@ -232,7 +232,7 @@ namespace ODB
                 {
                     if (linia.Variables[variableTrigger].Valor == liniaTemp.Variables[variableTrigger].Valor && linia.Variables[variableTrigger].Valor == "0")
                     {
-                        return false;
+                        continue;
                     }
                     else
                     {
@@ -246,11 +246,11 @@ namespace ODB
                     if (linia.Variables[variableTrigger].Valor == liniaTemp.Variables[variableTrigger].Valor)
                     {
                         string valor = linia.Variables[variableTrigger].Valor;
-                        if (valor == null)
+                        if (valor == null || !(int.TryParse(valor, out int codi) && codi > 2))
                         {
-                            return false;
+                            continue;
                         }
-                        return int.TryParse(valor, out int codi) && codi > 2;
+                        return true;
                     }
                     else
                     {
@@ -388,8 +388,7 @@ namespace ODB
                 else if ((actual.Inici - definitiu.Inici) >= TimeSpan.FromHours(24))
                 {
                     filesEscriure.Add(definitiu);
-                    i--;
-                    definitiu = files[i];
+                    definitiu = files[i - 1].Inici > definitiu.Inici ? files[--i] : actual;
                 }
                 else
                 {
@@ -417,13 +416,13 @@ namespace ODB
                 {
                     if (variable.NomOriginal != "")
                     {
-                        queryBuilder.Append(variable.NomOriginal);
-                        if (i < VariablesOptimitzar.Count() - 1)
+                        if (i > 0)
                         {
                             queryBuilder.Append(", ");
                         }
+                        queryBuilder.Append(variable.NomOriginal);
+                        i++;
                     }
-                    i++;
                 }
 
                 queryBuilder.Append(" FROM " + Cfg.TaulaOriginal +" ORDER BY Inici ASC");

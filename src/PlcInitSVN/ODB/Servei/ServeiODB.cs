@@ -1,4 +1,5 @@
 using System;
+using DrabetecTools;
 
 namespace ODB.Servei
 {
@@ -20,7 +21,7 @@ namespace ODB.Servei
             }
             catch (Exception e)
             {
-                Start();
+                Log.Write(L10n.T("Error iniciant ODB: {0}", e.Message), LMType.GENERAL, LMLevel.ERROR);
             }
         }
 

@@ -51,7 +51,7 @@ namespace ODB
                 {
                     // si el valor és el que se passa per paràmetre ho afegim
                     // si el valor és -1 el valor triggers video és qualsevol
-                    if (videoTrigger.Value == int.Parse(value) || videoTrigger.Value == -1)
+                    if (videoTrigger.Value == -1 || videoTrigger.Value == int.Parse(value))
                     {
                         list.Add(videoTrigger);
                     }
