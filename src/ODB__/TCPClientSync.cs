@@ -174,6 +174,9 @@ namespace ODB.TCP
                             numBytesRecBuffer += bytesRec;
                         }
 
+                        if (numBytesRecBuffer < sizeStructToRec)
+                            continue;
+
                         if (numBytesRecBuffer >= sizeStructToRec)
                         {
                             Buffer.BlockCopy(buffer, 0, response, 0, sizeStructToRec);
@@ -239,8 +242,16 @@ namespace ODB.TCP
             catch (Exception e)
             {
                 Log.Write(e.ToString(), LMType.GENERAL, LMLevel.ERROR);
-                Log.Write(L10n.T("S'ha reinciat per la gracia de Deu"), LMType.GENERAL, LMLevel.ERROR);
-                Start();
+                if (reconnectTime > 0 && running)
+                {
+                    Log.Write(L10n.T("S'ha reinciat per la gracia de Deu"), LMType.GENERAL, LMLevel.ERROR);
+                    Thread.Sleep(reconnectTime);
+                    if (running)
+                    {
+                        thread = new Thread(Run);
+                        thread.Start();
+                    }
+                }
             }
         }
 

@@ -58,6 +58,16 @@ namespace ODB.Tests
         }
 
         [Fact]
+        public void UnaAdrecaIncorrectaNoReiniciaElClientSensePararIElServeiSAtura()
+        {
+            using var odb = new ProcesODB(entorn, entorn.Xml(tcp: true).Replace("<ConfiguracioTCP ConnectorID=\"PLC1_TCP\" DireccioIP=\"127.0.0.1\"", "<ConfiguracioTCP ConnectorID=\"PLC1_TCP\" DireccioIP=\"PLC1\""));
+            odb.Esperar("S'ha reinciat per la gracia de Deu", 30);
+            Thread.Sleep(2000);
+            Assert.Equal(1, odb.Vegades("S'ha reinciat per la gracia de Deu"));
+            Assert.Equal(0, odb.Aturar());
+        }
+
+        [Fact]
         public void UnCanviDelByteProtocolInsereixElsValorsDeLesVariablesQueNomenaElDisparador()
         {
             using var odb = new ProcesODB(entorn, entorn.Xml(tcp: true));

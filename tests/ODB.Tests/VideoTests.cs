@@ -70,6 +70,26 @@ namespace ODB.Tests
             Assert.Empty(Directory.GetFiles(temporal, "*", SearchOption.AllDirectories));
         }
 
+        [Fact]
+        public void AmbDosDisparadorsCadaFilaExportaElVideoDeLAlarma()
+        {
+            string xml = entorn.Xml(tcp: true);
+            int inici = xml.IndexOf("<BindingTCP>"), final = xml.IndexOf("</BindingTCP>") + "</BindingTCP>".Length;
+            using var odb = new ProcesODB(entorn, xml.Insert(final, xml.Substring(inici, final - inici)));
+            odb.Esperar("Connexió realitzada al PLC", 30);
+            entorn.Plc("tcp Uint 0 0");
+            entorn.Plc("protocol 1");
+            Entorn.Esperar(() => entorn.Consulta("SELECT ID FROM Alarmes").Count == 2, 10, "primeres files");
+            entorn.Plc("tcp Uint 0 5");
+            Thread.Sleep(500);
+            entorn.Plc("protocol 2");
+            Entorn.Esperar(() => entorn.Consulta("SELECT ID FROM Alarmes").Count == 4, 10, "files de l'alarma");
+            foreach (object[] fila in entorn.Consulta("SELECT ID FROM Alarmes ORDER BY ID DESC").Take(2))
+            {
+                odb.Esperar("Exporting Axxon video from camera 1 as response to alarm 5 in database row " + fila[0], 10);
+            }
+        }
+
         [Theory]
         [InlineData("sense Axxon", "Timeout consultant api d'Axxon")]
         [InlineData("credencials errònies", "Unauthorized")]

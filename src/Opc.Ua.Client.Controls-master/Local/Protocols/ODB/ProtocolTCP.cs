@@ -104,10 +104,21 @@ namespace ODB.TCP
         /// <param name="dadesRebudes">Estructura sencera amb totes les dades rebudes per TCP.</param>
         public async void Run(DadesTCP_typ dadesRebudes)
         {
+            if (!running)
+            {
+                return;
+            }
             try
             {
                 senyalProtocolAnt = senyalProtocolAct;
                 senyalProtocolAct = dadesRebudes.Protocol[0];
+
+                //Si el senyal del protocol ha canviat, guardem les dades actuals com a anteriors un sol cop per a tots els disparadors.
+                if (senyalProtocolAnt != senyalProtocolAct)
+                {
+                    dadesAnteriors = dadesActuals;
+                    dadesActuals = dadesRebudes;
+                }
 
                 if (Disparadors.Count > 0)
                 {
@@ -118,16 +129,16 @@ namespace ODB.TCP
                             //Si el senyal del protocol ha canviat respecte l'anterior, s'executa.
                             if (senyalProtocolAnt != senyalProtocolAct)
                             {
-                                //Guardem les dades actuals com a anteriors. 
-                                dadesAnteriors = dadesActuals;
-                                dadesActuals = dadesRebudes;
-
                                 //Creem la llista de bindings a actualitzar només per la taula corresponent del disparador.
                                 MapVariableChanges(BindingsTCP);
 
                                 List<BindingTCP> selectedTCPs = tableToVariables[disparador.VariablesBDD[0].Taula];
 
                                 int rowInLocalDatabaseId = InsertDB(disparador.VariablesBDD[0].Taula, tableToVariables[disparador.VariablesBDD[0].Taula], disparador);
+                                if (rowInLocalDatabaseId < 0)
+                                {
+                                    continue;
+                                }
 
                                 foreach (var s in selectedTCPs)
                                 {
@@ -225,8 +236,8 @@ namespace ODB.TCP
                 Log.Write(DrabetecTools.L10n.T("Error al construir els paràmetres d'inserció de dades: {0}", new object[1] {ex.Message}), LMType.BDD, LMLevel.ERROR);
             }
 
-            columnesSqlSB.Append(", Inici");
-            valorsSqlSB.Append(", @Inici");
+            columnesSqlSB.Append(columnesSqlSB.Length > 0 ? ", Inici" : "Inici");
+            valorsSqlSB.Append(valorsSqlSB.Length > 0 ? ", @Inici" : "@Inici");
             parametresSql.Add(new SqlParameter("@Inici", DateTime.Now.ToString(ODB.FORMAT_DATA + ".fff")));
 
             sqlString = string.Format("INSERT INTO {0} ({1}) VALUES ({2}) SELECT SCOPE_IDENTITY()", taula, columnesSqlSB, valorsSqlSB);
