@@ -497,7 +497,7 @@ namespace ODB
                 Dictionary<string, BindingOPC> bodbPerSubscriure = BindingsODB_PerSubscriure.Where(b => b.Value.VariableOPC.ConnectorID == connectorId).ToDictionary(b => b.Key, b => b.Value);
                 int nTotal = bodbPerSubscriure.Count();
                 int nConnectades = 0;
-                int nRecconectades = 0;
+                int nReconnectades = 0;
                 int nIgnorades = 0;
                 foreach (KeyValuePair<string, BindingOPC> bodbAux in bodbPerSubscriure)
                 {
@@ -512,7 +512,7 @@ namespace ODB
                             {
                                 binding.Disconnect();
                                 binding.Connect();
-                                nRecconectades++;
+                                nReconnectades++;
                             }
                             else
                             {
@@ -541,20 +541,20 @@ namespace ODB
                     }
                 }
 
-                Log.Write(L10n.T("Variables subscrites de {0}. Total: {1}, connectades: {2}, reconnectades: {3}, ignorades: {4}", connectorId, nTotal, nConnectades, nRecconectades, nIgnorades), LMType.OPCUA, LMLevel.DEBUG);
+                Log.Write(L10n.T("Variables subscrites de {0}. Total: {1}, connectades: {2}, reconnectades: {3}, ignorades: {4}", connectorId, nTotal, nConnectades, nReconnectades, nIgnorades), LMType.OPCUA, LMLevel.DEBUG);
 
                 int nPending = BindingFactory.CountDisconnected(connectorId);
                 if (nPending > 0)
                 {
 
                     BindingFactory.ConnectPendingBindings(connectorId);
-                    int nPending2 = nPending - BindingFactory.CountDisconnected(connectorId);
-                    if (nPending2 < nPending)
+                    int nReconnectadesPendents = nPending - BindingFactory.CountDisconnected(connectorId);
+                    if (nReconnectadesPendents < nPending)
                     {
                         reprogramarConnexio = true;
                     }
 
-                    Log.Write(L10n.T("Variables reconnectades de {0}. Total: {1}, reconnectades: {2}", connectorId, nPending, nPending2), LMType.OPCUA, LMLevel.DEBUG);
+                    Log.Write(L10n.T("Variables reconnectades de {0}. Total: {1}, reconnectades: {2}", connectorId, nPending, nReconnectadesPendents), LMType.OPCUA, LMLevel.DEBUG);
                 }
             }
             catch (Exception e)

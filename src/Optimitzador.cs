@@ -325,7 +325,7 @@ namespace ODB
             if (anterior != null && anterior.Duracio < TimeSpan.FromHours(24))
             {
                 string setVariables = ValorsUpdate(anterior);
-                string query2 = $"UPDATE {Cfg.TaulaDefinitiva} SET {setVariables} WHERE Id = {idAnterior}";
+                string queryActualitzacio = $"UPDATE {Cfg.TaulaDefinitiva} SET {setVariables} WHERE Id = {idAnterior}";
                 //Updatem la seqüencia de la taula
                 using (SqlConnection connTemporal = new SqlConnection(ODB.Config.ConfiguracioBDD.ConnectionString))
                 {
@@ -333,7 +333,7 @@ namespace ODB
                     {
                         connTemporal.Open();
                         command.Connection = connTemporal;
-                        command.CommandText = query2;
+                        command.CommandText = queryActualitzacio;
                         command.ExecuteNonQuery();
                     }
                 }

@@ -21,7 +21,7 @@ namespace ODB
                 x.RunAsLocalSystem();
 
                 x.SetServiceName(ServeiODB.NOM_SERVEI_ODB);
-                x.SetDisplayName(ServeiODB.NOM2_SERVEI_ODB);
+                x.SetDisplayName(ServeiODB.NOM_VISIBLE_SERVEI_ODB);
                 x.SetDescription(ServeiODB.DESC_SERVEI_ODB);
                 x.EnableServiceRecovery(rc =>
                 {

@@ -6,7 +6,7 @@ namespace ODB.Servei
     public class ServeiODB
     {
         public static string NOM_SERVEI_ODB = "ServeiODB";
-        public static string NOM2_SERVEI_ODB = "Servei Comunicació PLC -> BDD";
+        public static string NOM_VISIBLE_SERVEI_ODB = "Servei Comunicació PLC -> BDD";
         public static string DESC_SERVEI_ODB = "Servei de comunicació PLC -> BDD";
         
         //--------------------------------------------------

@@ -149,13 +149,13 @@ namespace ODB.TCP
 
                     // Enviem heartbeat
                     EstructuraComunicacio.DadesODB_PLC.Heart_beat = !EstructuraComunicacio.DadesODB_PLC.Heart_beat;
-                    byte[] response2 = StructureToByteArray(EstructuraComunicacio.DadesODB_PLC);
+                    byte[] request = StructureToByteArray(EstructuraComunicacio.DadesODB_PLC);
 
 
                     try
                     {
 
-                        int sent = sender.Send(response2);
+                        int sent = sender.Send(request);
 
                         if (sent <= 0)
                             throw new SocketException();

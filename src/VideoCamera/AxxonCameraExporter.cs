@@ -233,13 +233,13 @@ namespace ODB.VideoCamera
          */
 
 
-        protected virtual void OnExportFinished(ExportTaskParameters taskParemeters, ExportStatus exportStatus, string fileName, string errorMessage)
+        protected virtual void OnExportFinished(ExportTaskParameters taskParameters, ExportStatus exportStatus, string fileName, string errorMessage)
         {
             EventHandler handler = Exported;
             ExportFinishedEvent exportFinishedEvent = new ExportFinishedEvent
             {
                 ExporterType = ExporterType.AXXON,
-                ExportTaskParameters = taskParemeters,
+                ExportTaskParameters = taskParameters,
                 ExportStatus = exportStatus,
                 FileName = fileName,
                 ErrorMessage = errorMessage
