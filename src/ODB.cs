@@ -1,5 +1,6 @@
 namespace ODB
 {
+    using global::ODB.TCP;
     using global::ODB.VideoCamera;
     using SCPLibrary;
     using SCPLibrary.Binding;
@@ -50,7 +51,7 @@ namespace ODB
         private static readonly object _lockerManteniment = new object();
         private static readonly object _lockerOptimitzador = new object();
         private static readonly object _lockerODB = new object();
-        private static readonly List<global::ODB.TCP.TCPClientSync> listClientTCP = new List<global::ODB.TCP.TCPClientSync>();
+        private static readonly List<TCPClientSync> listClientTCP = new List<TCPClientSync>();
         public static Dictionary<string, TaulaManteniment> dictionaryTaulesManteniment = new Dictionary<string, TaulaManteniment>();
 
         private static Task taskConnectarOPCInicial;
@@ -85,7 +86,7 @@ namespace ODB
             }
             catch (Exception e)
             {
-                Log.Write(L10n.T("Error al carregar la configuració del fitxer {0}: {1" + "}", "ODB.xml", e.Message), LMType.CONFIG, LMLevel.ERROR);
+                Log.Write(L10n.T("Error al carregar la configuració del fitxer {0}: {1}", "ODB.xml", e.Message), LMType.CONFIG, LMLevel.ERROR);
                 return;
             }
 
@@ -211,7 +212,7 @@ namespace ODB
 
                 timerConnectarOPC = new Timer()
                 {
-                    Interval = Config.General.IntervalConnexioOPC > 0 ? Config.General.IntervalConnexioOPC : 600000,
+                    Interval = Config.General.IntervalConnexioOPC > 0 ? Config.General.IntervalConnexioOPC : ConfiguracioGeneral.INTERVAL_CONNEXIO_OPC_DEFECTE,
                     AutoReset = false
                 };
                 timerConnectarOPC.Elapsed += ConnectarOPC;
@@ -232,7 +233,7 @@ namespace ODB
                 // TCP
                 foreach (ConfiguracioTCP config in Config.ConfiguracionsTCP)
                 {
-                    global::ODB.TCP.TCPClientSync clientTCP = new global::ODB.TCP.TCPClientSync(config.DireccioIP, config.Port, 5000, 1000, config.ConnectorID);
+                    TCPClientSync clientTCP = new TCPClientSync(config.DireccioIP, config.Port, 5000, 1000, config.ConnectorID);
                     clientTCP.Start();
                     listClientTCP.Add(clientTCP);
                 }
@@ -303,7 +304,7 @@ namespace ODB
                     //TCP
                     if (listClientTCP.Count > 0)
                     {
-                        foreach (global::ODB.TCP.TCPClientSync clientTCP in listClientTCP)
+                        foreach (TCPClientSync clientTCP in listClientTCP)
                         {
                             clientTCP.Join();
                         }
@@ -812,7 +813,7 @@ namespace ODB
         }
 
         //Funció per actualitzar el vídeo resultant de l'exportació a la BBDD
-        private static void Video_Exported(object? sender, EventArgs e)
+        private static void Video_Exported(object sender, EventArgs e)
         {
 
             ExportFinishedEvent exportFinishedEvent = (ExportFinishedEvent)e;
@@ -821,7 +822,7 @@ namespace ODB
             lock (_lockDBAccess)
             {
                 Log.Write(L10n.T("Arxiu de vídeo exportat de la càmera {0} {1} com a resposta a l'alarma {2} a la línia {3}, columna: {4}. Arxiu: {5}",
-                        exportFinishedEvent.ExportTaskParameters.CameraID, exportFinishedEvent.ExporterType.ToString(), exportFinishedEvent.ExportTaskParameters.AlarmID,
+                        exportFinishedEvent.ExportTaskParameters.CameraID, exportFinishedEvent.ExporterType, exportFinishedEvent.ExportTaskParameters.AlarmID,
                         exportFinishedEvent.ExportTaskParameters.RowInLocalDatabaseID, exportFinishedEvent.ExportTaskParameters.ColumnInDatabase, exportFinishedEvent.FileName
                     ), LMType.VIDEO, LMLevel.INFO);
 
@@ -855,7 +856,7 @@ namespace ODB
                 }
                 catch (Exception ex)
                 {
-                    Log.Write(L10n.T("Error actualitzar enllaç: {0}", ex.Message.ToString()), LMType.VIDEO, LMLevel.ERROR);
+                    Log.Write(L10n.T("Error actualitzar enllaç: {0}", ex.Message), LMType.VIDEO, LMLevel.ERROR);
                 }
             }
             else

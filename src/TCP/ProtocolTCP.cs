@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
+using DrabetecTools;
 
 namespace ODB.TCP
 {
@@ -151,7 +152,7 @@ namespace ODB.TCP
                                             VBDDvt.Nom = "AlarmaId";
                                         }
 
-                                        Log.Write(DrabetecTools.L10n.T("Id alarma: {0}",new object[1] {rowInLocalDatabaseId.ToString()} ),LMType.BDD, LMLevel.INFO);
+                                        Log.Write(L10n.T("Id alarma: {0}", rowInLocalDatabaseId),LMType.BDD, LMLevel.INFO);
 
                                         foreach (VideoTrigger vt in VBDDvt.ValueTriggersVideo(s.CurrentValue))
                                         {
@@ -233,7 +234,7 @@ namespace ODB.TCP
             }
             catch (Exception ex)
             {
-                Log.Write(DrabetecTools.L10n.T("Error al construir els paràmetres d'inserció de dades: {0}", new object[1] {ex.Message}), LMType.BDD, LMLevel.ERROR);
+                Log.Write(L10n.T("Error al construir els paràmetres d'inserció de dades: {0}", ex.Message), LMType.BDD, LMLevel.ERROR);
             }
 
             columnesSqlSB.Append(columnesSqlSB.Length > 0 ? ", Inici" : "Inici");
@@ -258,7 +259,7 @@ namespace ODB.TCP
             }
             catch (Exception ex)
             {
-                Log.Write(DrabetecTools.L10n.T("Error al inserir dades alarma: {0}",new object[1] {ex.Message.ToString()}), LMType.BDD, LMLevel.ERROR);
+                Log.Write(L10n.T("Error al inserir dades alarma: {0}", ex.Message), LMType.BDD, LMLevel.ERROR);
             }
 
             return idDisp;
@@ -317,7 +318,7 @@ namespace ODB.TCP
             }
             catch (Exception ex)
             {
-                Log.Write(DrabetecTools.L10n.T("Exception exporting videos {0}",new object[1] {ex.Message}), LMType.VIDEO, LMLevel.ERROR);
+                Log.Write(L10n.T("Exception exporting videos {0}", ex.Message), LMType.VIDEO, LMLevel.ERROR);
             }
         }
 

@@ -39,7 +39,7 @@ namespace ODB.TCP
         #endregion
 
         public TCPClientSync(string ipAddress, int port, int reconnectTime, int sendReceiveFreq, string connectorID)
-    {
+        {
             ConnectorID = connectorID;
             this.ipAddress = ipAddress;
             this.port = port;
@@ -287,7 +287,7 @@ namespace ODB.TCP
                 }
                 catch (Exception e)
                 {
-                    Log.Write(L10n.T("Excepció: {0}", e.Message.ToString()), LMType.TCPIP, LMLevel.ERROR);
+                    Log.Write(L10n.T("Excepció: {0}", e.Message), LMType.TCPIP, LMLevel.ERROR);
                 }
             }
         }
@@ -303,14 +303,14 @@ namespace ODB.TCP
                 }
                 catch (Exception e)
                 {
-                    Log.Write(L10n.T("Excepció Shutdown {0}", e.Message.ToString()), LMType.TCPIP, LMLevel.ERROR);
+                    Log.Write(L10n.T("Excepció Shutdown {0}", e.Message), LMType.TCPIP, LMLevel.ERROR);
                 }
                 sender?.Close();
                 sender = null;
             }
             catch (Exception e)
             {
-                Log.Write(L10n.T("Excepció desconnectant socket: {0}", e.Message.ToString()), LMType.TCPIP, LMLevel.ERROR);
+                Log.Write(L10n.T("Excepció desconnectant socket: {0}", e.Message), LMType.TCPIP, LMLevel.ERROR);
             }
         }
 

@@ -99,7 +99,7 @@ namespace ODB.VideoCamera
         {
             TaskParameters = etp;
 
-            Log.Write("Exporting Axxon video from camera " + etp.CameraID + " as response to alarm " + etp.AlarmID + " in database row " + etp.RowInLocalDatabaseID, LMType.VIDEO,LMLevel.INFO); ;
+            Log.Write("Exporting Axxon video from camera " + etp.CameraID + " as response to alarm " + etp.AlarmID + " in database row " + etp.RowInLocalDatabaseID, LMType.VIDEO,LMLevel.INFO);
             var alarmTimePlusOffsetPost = TaskParameters.AlarmTime.ToUniversalTime();
             var alarmTimePlusOffsetPre = alarmTimePlusOffsetPost.AddMilliseconds(-configuracio.Pre*1000);
             alarmTimePlusOffsetPost = alarmTimePlusOffsetPost.AddMilliseconds(configuracio.Post*1000);
@@ -148,7 +148,7 @@ namespace ODB.VideoCamera
 
                 if (Status == ExportStatus.DONE)
                 {
-                    Log.Write(DrabetecTools.L10n.T("DONE {0}",new object[1] {exportFile}), LMType.VIDEO, LMLevel.INFO);
+                    Log.Write(L10n.T("DONE {0}", exportFile), LMType.VIDEO, LMLevel.INFO);
                     try
                    {
                          if (Exportar)
@@ -296,7 +296,7 @@ namespace ODB.VideoCamera
 
                         if (Status == ExportStatus.ERROR)
                         {
-                            Log.Write(DrabetecTools.L10n.T("Error retornat al solicitar l'estat amb URI {0}", new object[1] {SenseCredencials(StatusURI)}), LMType.VIDEO, LMLevel.ERROR);
+                            Log.Write(L10n.T("Error retornat al solicitar l'estat amb URI {0}", SenseCredencials(StatusURI)), LMType.VIDEO, LMLevel.ERROR);
                             aTimer.Stop();
                             allDone.Set();
                         }
@@ -333,7 +333,7 @@ namespace ODB.VideoCamera
             string sourceFullPath = SourceFolder + ExportId + "/" + fileName;
             string destinationFullPath = DestinationFolder + fileName;
 
-            Log.Write(DrabetecTools.L10n.T("Copiant de {0} a {1}", new object[2] {sourceFullPath, destinationFullPath}), LMType.VIDEO, LMLevel.INFO);
+            Log.Write(L10n.T("Copiant de {0} a {1}", sourceFullPath, destinationFullPath), LMType.VIDEO, LMLevel.INFO);
 
             try
             {                
@@ -341,7 +341,7 @@ namespace ODB.VideoCamera
             }
             catch (Exception e)
             {
-                Log.Write(DrabetecTools.L10n.T("Error copiant fitxer {0} a {1}: {2}", new object[3] {sourceFullPath, destinationFullPath, e.Message.ToString()}), LMType.VIDEO, LMLevel.ERROR);
+                Log.Write(L10n.T("Error copiant fitxer {0} a {1}: {2}", sourceFullPath, destinationFullPath, e.Message), LMType.VIDEO, LMLevel.ERROR);
                 throw;
             }
 
@@ -355,7 +355,7 @@ namespace ODB.VideoCamera
             fullSource = DestinationFolder + fileName;
             string mp4Destination = DestinationFolder + "Alarma_" + idAlarma + "_Cam_" + idCamera + "_" + alarmTime.ToString("yyyyMMddHHmmss") + ".mp4";
 
-            Log.Write(DrabetecTools.L10n.T("Exportant de {0} a {1}",new object[2] {fullSource,mp4Destination}),LMType.VIDEO, LMLevel.INFO);
+            Log.Write(L10n.T("Exportant de {0} a {1}", fullSource, mp4Destination),LMType.VIDEO, LMLevel.INFO);
 
             Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo
@@ -378,7 +378,7 @@ namespace ODB.VideoCamera
                 }
                 catch (Exception e)
                 {
-                    Log.Write(DrabetecTools.L10n.T("Error obtenint el nom de l'arxiu a partir de la ruta: {0}", new object[1] {e.Message.ToString()}), LMType.VIDEO, LMLevel.ERROR);
+                    Log.Write(L10n.T("Error obtenint el nom de l'arxiu a partir de la ruta: {0}", e.Message), LMType.VIDEO, LMLevel.ERROR);
                 }
             }
             process.Dispose();
