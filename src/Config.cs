@@ -1169,19 +1169,19 @@ namespace ODB
         public Tuple<bool,bool> ConnectarHeartbeat()
         {
             cHeartbeatPLC = 0;
-            bool hb1 = false;
-            bool hb2 = false;
+            bool hbPC = false;
+            bool hbPLC = false;
             if (!string.IsNullOrEmpty(NomVarHeartbeatPC))
             {
                 if (vbHeartbeatPC == null)
                 { 
                     vbHeartbeatPC = SCPLibrary.Binding.BindingFactory.Create(ConnectorID, NomVarHeartbeatPC, 100);
-                    hb1 = true;
+                    hbPC = true;
                 }
                 else if (ReconnectarHeartbeat)
                 {
                     vbHeartbeatPC.Connect();
-                    hb1 = true;
+                    hbPC = true;
                 }
             }
             
@@ -1191,16 +1191,16 @@ namespace ODB
                 { 
                     vbHeartbeatPLC = SCPLibrary.Binding.BindingFactory.Create(ConnectorID, NomVarHeartbeatPLC, 100);
                     vbHeartbeatPLC.BindingChangedNotification += HeartbeatChanged;
-                    hb2 = true;
+                    hbPLC = true;
                 }
                 else if (ReconnectarHeartbeat)
                 {
                     vbHeartbeatPLC.Connect();
-                    hb2 = true;
+                    hbPLC = true;
                 }
             }
             ReconnectarHeartbeat = false;
-            return new Tuple<bool, bool>(hb1, hb2);
+            return new Tuple<bool, bool>(hbPC, hbPLC);
         }
 
         /// <summary>

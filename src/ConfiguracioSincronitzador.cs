@@ -33,7 +33,7 @@ namespace ODB
 
         }
 
-        /// <summary> (Aquesta funció s'utilitza per inicialitzar un objecte de configursync amb els paràmetres necessaris per pujar un video a azure.) Inicialitza una nova instància del <see cref="ConfiguracioSincronitzador"/> class. </summary>
+        /// <summary> (Aquesta funció s'utilitza per inicialitzar un objecte de configuració del sincronitzador amb els paràmetres necessaris per pujar un video a azure.) Inicialitza una nova instància del <see cref="ConfiguracioSincronitzador"/> class. </summary>
         /// <param name= "accountName"> El nom del compte de blobstorage en el que es vol pujar el video </param>
         /// <param name= "accountKey"> La clau del compte de blobstorage en el que es vol pujar el video </param>
         /// <param name= "nomContenidor"> El nom del contenidor on es guardarà el video. </param>

@@ -11,7 +11,7 @@ namespace ODB
     public class SincronitzadorAzure
     {
         #region Propietats
-        /// <summary> Gets the configurao sinc. </summary>
+        /// <summary> Obté la configuració del sincronitzador. </summary>
         /// <returns> Retorna la configuració del sincronitzador. </returns>
         public ConfiguracioSincronitzador ConfigSinc
         {

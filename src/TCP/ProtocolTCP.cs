@@ -245,14 +245,14 @@ namespace ODB.TCP
 
             try
             {
-                using (var _SQLConexio = new SqlConnection(ODB.Config.ConfiguracioBDD.ConnectionString))
+                using (var connexio = new SqlConnection(ODB.Config.ConfiguracioBDD.ConnectionString))
                 {
-                    using (var command = new SqlCommand(sqlString, _SQLConexio))
+                    using (var command = new SqlCommand(sqlString, connexio))
                     {
                         command.Parameters.AddRange(parametresSql.ToArray());
-                        _SQLConexio.Open();
+                        connexio.Open();
                         idDisp = Convert.ToInt32(command.ExecuteScalar());
-                        _SQLConexio.Close();
+                        connexio.Close();
                     }
                 }
 

@@ -50,10 +50,10 @@ namespace ODB.TCP
             // Configuració del protocol
             List<BindingTCP> llistatBindingTCP = ODB.Config.BindingsTCP.ToList();
             llistatBindingTCP = llistatBindingTCP.FindAll(item => item.VariableTCP.ConnectorId == ConnectorID);
-            List<BindingTCP> llistatAdminTCP = llistatBindingTCP.FindAll(item => item.VariableTCP.Disparador == "True");
+            List<BindingTCP> llistatDisparadorsTCP = llistatBindingTCP.FindAll(item => item.VariableTCP.Disparador == "True");
 
             
-            protocol = new ProtocolTCP(llistatBindingTCP, llistatAdminTCP);
+            protocol = new ProtocolTCP(llistatBindingTCP, llistatDisparadorsTCP);
             protocol.Init();
 
             // Agafem l'estructura per defecte
